@@ -1,0 +1,10 @@
+using System;
+
+namespace Braroro.Elvovia.TC.Omnia.AssetManager.Controllers
+{
+    public class DisableAssetCmd
+    {
+        public Guid AssetGuid { get; set; }
+        public bool Value { get; set; }
+    }
+}

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Concurrent;
+using System.Net.Http;
+
+namespace Rest.HttpClientExtensions{
+	/// <summary>
+	/// This is a singleton class that provides a single instance of <see cref="T:System.Net.Http.HttpClient"/> for a given base address.
+	/// </summary>
+	/// <remarks>
+	/// <see cref="T:System.Net.Http.HttpClient"/> instance is a collection of settings applied to all requests executed by that instance.
+	/// In addition, every <see cref="T:System.Net.Http.HttpClient"/> instance uses its own connection pool, isolating its requests from requests executed by other <see cref="T:System.Net.Http.HttpClient"/> instances.
+	/// <br />
+	/// https://learn.microsoft.com/en-us/aspnet/web-api/overview/advanced/calling-a-web-api-from-a-net-client
+	/// </remarks>
+	public sealed class HttpClientProvider : IDisposable{
+		/// <summary>
+		/// Lazy's default mode builds the provider once, even under concurrent first access.
+		/// </summary>
+		private static readonly Lazy<HttpClientProvider> lazy = new Lazy<HttpClientProvider>(() => new HttpClientProvider());
+		private readonly ConcurrentDictionary<Uri, HttpClient> httpClients;
+		public static HttpClientProvider Instance => lazy.Value;
+		private HttpClientProvider(){
+			this.httpClients = new ConcurrentDictionary<Uri, HttpClient>();
+		}
+
+		/// <Summary>
+		/// Gets the instance of <see cref="T:System.Net.Http.HttpClient"/> for the given base address, creating it if needed.
+		/// </Summary>
+		/// <param name="baseAddress">The base address for the REST call.
+		/// </param>
+		/// <param name="handler">The HTTP messages handler.
+		/// </param>
+		/// <param name="timeout">The timeout for the HTTP call
+		/// </param>
+		public HttpClient Create( Uri baseAddress, HttpClientHandler handler = null, TimeSpan? timeout = null )
+		{
+			// Clients are cached by base address, so only the first call for an address applies
+			// its handler and timeout; later calls get that client unchanged. A null address makes
+			// GetOrAdd throw ArgumentNullException.
+			return this.httpClients.GetOrAdd(baseAddress, key =>
+			{
+				var httpTimeout = timeout.HasValue ? timeout.GetValueOrDefault() : TimeSpan.FromSeconds(30);
+
+				if(handler != null)
+				{
+					// The client takes ownership of the supplied handler and disposes it along
+					// with itself.
+					return new HttpClient(handler)
+					{
+						BaseAddress = key,
+						Timeout = httpTimeout
+					};
+				}
+
+				return new HttpClient
+				{
+					BaseAddress = key,
+					Timeout = httpTimeout
+				};
+			});
+		}
+
+		public HttpClient Create( Uri baseAddress, TimeSpan timeout, HttpClientHandler handler = null )
+		{
+			// Shares the cache with the other overload, so a client created there is returned here
+			// regardless of this timeout.
+			return httpClients.GetOrAdd(baseAddress, b =>
+			{
+				if(handler == null)
+				{
+					return new HttpClient
+					{
+						BaseAddress = b,
+						Timeout = timeout
+					};
+				}
+
+				return new HttpClient(handler)
+				{
+					BaseAddress = b,
+					Timeout = timeout
+				};
+			} );
+		}
+
+		/// <Summary>
+		/// Disposes every <see cref="T:System.Net.Http.HttpClient"/> instance in the collection.
+		/// </Summary>
+		void IDisposable.Dispose(){
+			foreach(var httpClient in this.httpClients.Values){
+				httpClient.Dispose();
+			}
+		}
+	}
+}
