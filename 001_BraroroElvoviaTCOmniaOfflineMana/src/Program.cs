@@ -1,5 +1,5 @@
 using Braroro.Elvovia.Libs.DependencyInjection;
-using Braroro.Elvovia.Libs.MicroserviceBase;
+using Braroro.Elvovia.TC.Libs.MicroserviceChassis;
 using Braroro.Elvovia.TC.Omnia.OfflineManager;
 using System.Threading.Tasks;
 

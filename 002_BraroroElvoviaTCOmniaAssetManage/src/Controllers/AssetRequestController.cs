@@ -5,6 +5,7 @@ using Braroro.Elvovia.TC.AssetManager;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.Hosting.AspNetCore;
+using Braroro.Elvovia.TC.Omnia.AssetManagerClient;
 
 namespace Braroro.Elvovia.TC.Omnia.AssetManager.Controllers
 {
@@ -51,7 +52,7 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Controllers
         [ProducesResponseType(200, Type = typeof(bool))]
         public ActionResult<bool> Disable([FromBody] DisableAssetCmd cmd)
         {
-            return coreService.Disable(cmd.AssetGuid, cmd.Value).Status == ResponseStatusType.Ok;
+            return coreService.Disable(cmd.AssetGuid, cmd.Value).Status == ResponseStatusType.OKAY;
         }
         /// <summary>
         /// changes the parameter list:

@@ -86,7 +86,7 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Controllers
         {
             return GetResult(() =>
             {
-                return assetAgent.Remove(new Asset() { Uid = guid.ToLower(), Disabled = value });
+                return assetAgent.Disable(new Asset() { Uid = guid.ToLower(), Disabled = value });
             });
         }
         /// <summary>

@@ -10,6 +10,6 @@ namespace Braroro.Elvovia.TC.LockManager.Api
         /// Returns null when the use case has no notification config, and an empty collection when
         /// the asset is unknown.
         /// </summary>
-        SituationCollection Create(long? userRecipientId, string objectId, DateTime lockExpirationTime, NotificationUseCase useCase, long? requestingUserId, long objectTypeId, string note);
+        SituationCollection Create(long? userRecipientId, string objectId, DateTime lockExpirationTime, NotificationUseCase useCase, long? requestingUserId, long objectTypeId, string note = null);
     }
 }

@@ -36,7 +36,7 @@ namespace Braroro.Elvovia.TC.LockManager.Api
         /// Returns null when no notification is configured for the use case, and an empty
         /// collection when the asset is unknown.
         /// </summary>
-        public SituationCollection Create(long? userRecipientId, string objectId, DateTime lockExpirationTime, NotificationUseCase useCase, long? requestingUserId, long objectTypeId, string note)
+        public SituationCollection Create(long? userRecipientId, string objectId, DateTime lockExpirationTime, NotificationUseCase useCase, long? requestingUserId, long objectTypeId, string note = null)
         {
             // If several configs share a use case, only the first one is used.
             var notificationConfig = config.NotificationConfigs

@@ -1,11 +1,8 @@
 using Braroro.Elvovia.TC.Libs.Abstractions;
 using Braroro.Elvovia.TC.Libs.Abstractions.Extensions;
 using Braroro.Elvovia.TC.Libs.Abstractions.Logging;
-using Braroro.Elvovia.TC.Libs.Abstractions.Monitor.Data;
-using Braroro.Elvovia.TC.Libs.Abstractions.Monitor.Stats;
 using Braroro.Elvovia.TC.Libs.Abstractions.ServiceHosting;
 using Braroro.Elvovia.TC.Libs.Abstractions.Util;
-using Braroro.Elvovia.TC.Libs.DataLayer.Abstractions.Extensions;
 using Braroro.Elvovia.TC.Libs.DataLayer.Archive;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.Messaging;

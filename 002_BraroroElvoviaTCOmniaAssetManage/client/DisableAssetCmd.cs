@@ -1,6 +1,6 @@
 using System;
 
-namespace Braroro.Elvovia.TC.Omnia.AssetManager.Controllers
+namespace Braroro.Elvovia.TC.Omnia.AssetManagerClient
 {
     public class DisableAssetCmd
     {
