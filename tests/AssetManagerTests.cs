@@ -80,8 +80,10 @@ namespace Tests
             Assert.Equal(6, map.Count);
 
             host.Get<IAssetAgent>().Remove(new Asset { Uid = OtherLight });
+            host.Get<IAssetAgent>().Insert(new Asset { Uid = NewUid, Type = AssetType.Infra, ExternalKey = "INFRA-1" });
             Assert.True(await Read<bool>(host.Http.PostAsync("api/StatusMap/syncronize", null)));
             Assert.False(map.Exists(OtherLight));
+            Assert.True(map.Exists(NewUid));
         }
 
         [Fact]

@@ -238,6 +238,12 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Logic
                     results.Add(result);
                 });
 
+                // Source groups that the status map does not hold yet are set whole.
+                foreach (var entity in source2.Where(e => !origin.Any(g => Equals(g.Key, e.Key))).SelectMany(e => e.Value))
+                {
+                    setValues.Add(entity);
+                }
+
                 // All deletes are applied before any sets, so an entity that is both removed and
                 // set ends up present.
                 foreach (var entity in delValues)
