@@ -46,7 +46,7 @@ namespace Tests
         /// </summary>
         public static string NewFolder()
         {
-            var folder = Directory.CreateTempSubdirectory("tc").FullName;
+            var folder = Path.Combine(AppContext.BaseDirectory, "data", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(folder, "db"));
             foreach (var file in Directory.GetFiles(Path.Combine(Root, "stubs/data/db")))
             {
