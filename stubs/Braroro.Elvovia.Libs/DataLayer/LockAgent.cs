@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Braroro.Elvovia.TC.Libs.Abstractions;
+using Braroro.Elvovia.TC.Libs.DataLayer.Archive;
 using Braroro.Elvovia.TC.Libs.DataModels;
 using Braroro.Elvovia.TC.Libs.DataModels.Lock;
 using Braroro.Elvovia.TC.Libs.DataModels.Notifications;
@@ -36,18 +37,17 @@ namespace Braroro.Elvovia.TC.Libs.DataLayer.Lock
     }
 
     /// <summary>
-    /// The table Lock, one lock per object; the controllers are read from the table Asset.
+    /// The table Lock, one lock per object; the controllers come from the asset agent.
     /// </summary>
     public class LockAgent : ILockAgent
     {
         private readonly JsonTable<LockDto> locks;
-        private readonly JsonTable<Asset> assets;
+        private readonly IAssetAgent assetAgent;
 
-        public LockAgent(IConfiguration configuration)
+        public LockAgent(IConfiguration configuration, IAssetAgent assetAgent)
         {
-            var folder = configuration.GetConnectionString("Database");
-            locks = new JsonTable<LockDto>(folder, "Lock", e => Key(e.ObjectTypeId, e.ObjectId));
-            assets = new JsonTable<Asset>(folder, "Asset", e => e.Uid, e => e.ExternalKey);
+            locks = new JsonTable<LockDto>(configuration.GetConnectionString("Database"), "Lock", e => Key(e.ObjectTypeId, e.ObjectId));
+            this.assetAgent = assetAgent;
         }
 
         /// <summary>
@@ -106,7 +106,7 @@ namespace Braroro.Elvovia.TC.Libs.DataLayer.Lock
             }
         }
 
-        public Asset GetDescriptionControllerById(string code) => assets.GetAll().FirstOrDefault(e => e.Type == AssetType.Controller && e.Code == code);
+        public Asset GetDescriptionControllerById(string code) => assetAgent.Select(new List<AssetType> { AssetType.Controller }).FirstOrDefault(e => e.Code == code);
 
         /// <summary>
         /// Changes an existing lock, which is no longer marked as expiring; false when there is none.
