@@ -21,6 +21,7 @@ namespace Tests
     {
         private const string Crossing = "a0000000-0000-4000-8000-000000000006";
         private const string Bom = "a0000000-0000-4000-8000-000000000005";
+        private const string Device = "a0000000-0000-4000-8000-000000000004";
 
         /// <summary>
         /// OfflineManager with AssetManager and the DiagnosticManager beside it, sharing one folder.
@@ -132,8 +133,10 @@ namespace Tests
             var expiration = DateTime.UtcNow.AddMinutes(10).ToString("yyyy-MM-ddTHH:mm:ssZ");
             var near = Offline(1, Crossing, expiration: expiration);
             var far = Offline(2, Bom);
-            near.Status = far.Status = RequestStatus.Accepted;
-            await using var services = await Services.Start(null, near, far);
+            // Without USERID there is no one to warn; the other warning still goes out.
+            var noUser = Request(3, "FORCE_OFFLINE", Device, ("EXPIRATIONUTC", expiration));
+            near.Status = far.Status = noUser.Status = RequestStatus.Accepted;
+            await using var services = await Services.Start(null, near, far, noUser);
 
             await ServiceHost.Until(() => services.SentSituations().Any());
             await Task.Delay(2500);
@@ -170,17 +173,21 @@ namespace Tests
         {
             // Other offsets are mapped to the same instant; missing names are left out.
             var request = Request(1, "FORCE_OFFLINE", Crossing, ("REASON", "Works"), ("NOTE", ""), ("FROMUTC", "2021-03-01T14:00:00Z"), ("EXPIRATIONUTC", "2021-03-01T16:30:00+01:00"));
+            // Without REASON, NOTE and EXPIRATIONUTC the request is still accepted, with one alarm.
+            var bare = Request(2, "FORCE_OFFLINE", Device, ("FROMUTC", "2021-03-01T14:00:00Z"));
             // A time in another format stops the request before its alarm.
-            var unreadable = Offline(2, Bom, from: "2021-03-01 14:00");
-            await using var services = await Services.Start(null, request, unreadable);
+            var unreadable = Offline(3, Bom, from: "2021-03-01 14:00");
+            await using var services = await Services.Start(null, request, bare, unreadable);
 
-            await ServiceHost.Until(() => services.Status(1) == RequestStatus.Accepted);
+            await ServiceHost.Until(() => services.Status(1) == RequestStatus.Accepted && services.Status(2) == RequestStatus.Accepted);
             await Task.Delay(1500);
 
-            var alarm = Assert.IsType<Alarm>(Assert.Single(services.Alarms));
+            var alarms = services.Alarms.Cast<Alarm>().ToLookup(e => e.AssociatedAsset);
+            Assert.Equal("FROM", Assert.Single(Assert.Single(alarms[Device]).Parameters).Key);
+            var alarm = Assert.Single(alarms[Crossing]);
             Assert.Equal(new object[] { "REASON", "Works", "NOTE", "", "FROM", Local(new DateTime(2021, 3, 1, 14, 0, 0, DateTimeKind.Utc)), "EXPIRATION", Local(new DateTime(2021, 3, 1, 15, 30, 0, DateTimeKind.Utc)) },
                 alarm.Parameters.SelectMany(e => new[] { e.Key, e.Value }));
-            Assert.Equal(RequestStatus.Pending, services.Status(2));
+            Assert.Equal(RequestStatus.Pending, services.Status(3));
         }
     }
 }

@@ -117,12 +117,12 @@ namespace Braroro.Elvovia.TC.Omnia.OfflineManager
                             ExternalId = asset.ExternalId
                         }, config.AlarmQueues);
 
-                        // Find returns null when a parameter is missing, so EXPIRATIONUTC, REASON
-                        // and NOTE must all be present here or .ParameterValue throws.
+                        // Find returns null when a parameter is missing; a missing EXPIRATIONUTC,
+                        // REASON or NOTE is passed on as null.
                         situations.Add(situationMessageFactory.CreateDownByUser(asset,
-                            DateTime.Parse(req.Command.Parameters.Find(p => p.ParameterName.Equals("EXPIRATIONUTC")).ParameterValue),
-                            req.Command.Parameters.Find(p => p.ParameterName.Equals("REASON")).ParameterValue,
-                            req.Command.Parameters.Find(p => p.ParameterName.Equals("NOTE")).ParameterValue));
+                            req.Command.Parameters.Find(p => p.ParameterName.Equals("EXPIRATIONUTC")) is { } expiration ? DateTime.Parse(expiration.ParameterValue) : null,
+                            req.Command.Parameters.Find(p => p.ParameterName.Equals("REASON"))?.ParameterValue,
+                            req.Command.Parameters.Find(p => p.ParameterName.Equals("NOTE"))?.ParameterValue));
 
                         if (asset.Type == AssetType.PedestrianDelayIntersection)
                         {
@@ -193,10 +193,18 @@ namespace Braroro.Elvovia.TC.Omnia.OfflineManager
             foreach (var req in requests)
             {
                 var asset = statusMap.Asset.Get(req.AssetGUID.ToString());
+                // A request without a readable EXPIRATIONUTC or USERID has no one to warn; it is
+                // skipped so the warnings of the other requests and this tick's situations are sent.
+                if (!DateTime.TryParse(req.Command.Parameters.Find(p => p.ParameterName.Equals("EXPIRATIONUTC"))?.ParameterValue, out var expiration)
+                    || !int.TryParse(req.Command.Parameters.Find(p => p.ParameterName.Equals("USERID"))?.ParameterValue, out var userId))
+                {
+                    Logger.Warn($"Request {req.RequestID} lacks EXPIRATIONUTC or USERID: no expiry warning");
+                    continue;
+                }
                 situations.Add(
                     situationMessageFactory.CreateDownByUserExpiring(asset,
-                        DateTime.Parse(req.Command.Parameters.Find(p => p.ParameterName.Equals("EXPIRATIONUTC"))?.ParameterValue),
-                        int.Parse(req.Command.Parameters.Find(p => p.ParameterName.Equals("USERID"))?.ParameterValue)));
+                        expiration,
+                        userId));
             }
 
             // Sent on every tick, even when empty. Factory methods return null when their use case

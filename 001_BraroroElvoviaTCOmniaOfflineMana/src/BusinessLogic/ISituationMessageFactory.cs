@@ -10,7 +10,7 @@ namespace Braroro.Elvovia.TC.Omnia.OfflineManager.BusinessLogic
     /// </summary>
     public interface ISituationMessageFactory
     {
-        SituationMessage CreateDownByUser(Asset asset, DateTime expiration, string reason, string note);
+        SituationMessage CreateDownByUser(Asset asset, DateTime? expiration, string reason, string note);
 
         /// <summary>
         /// Unlike the down notice, this takes a user id instead of a reason and note.

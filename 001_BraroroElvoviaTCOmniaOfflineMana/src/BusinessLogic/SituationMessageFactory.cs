@@ -22,7 +22,7 @@ namespace Braroro.Elvovia.TC.Omnia.OfflineManager.BusinessLogic
             this.config = config ?? throw new ArgumentNullException(nameof(config));
         }
 
-        public SituationMessage CreateDownByUser(Asset asset, DateTime expiration, string reason, string note)
+        public SituationMessage CreateDownByUser(Asset asset, DateTime? expiration, string reason, string note)
         {
             // Returns null rather than throwing when the use case is not configured; callers add
             // the result to the batch unchecked.
@@ -38,7 +38,7 @@ namespace Braroro.Elvovia.TC.Omnia.OfflineManager.BusinessLogic
                 Sender = new Sender { Id = this.config.NotificationSenderConfig.Id, Description = this.config.NotificationSenderConfig.Description, Type = new SenderType { Name = this.config.NotificationSenderConfig.Name, Description = this.config.NotificationSenderConfig.Description } },
                 Parameters = new List<Parameter>{
                     new Parameter("OBJECTDESCRIPTION", asset.Description),
-                    new Parameter("EXPIRATIONTIME", expiration.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss")),
+                    new Parameter("EXPIRATIONTIME", expiration?.ToLocalTime().ToString("dd/MM/yyyy HH:mm:ss")),
                     new Parameter("REASON", reason),
                     new Parameter("NOTE", note)
                 },
