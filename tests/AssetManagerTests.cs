@@ -132,11 +132,12 @@ namespace Tests
             await using var host = await Start(ServiceHost.NewFolder());
             var responses = host.Listen("AssetResponseTopic");
 
-            // Refused by validation: nothing stored, no response sent.
+            // Refused by validation: nothing stored, a ClientError response each.
             Send(host, RequestType.Add, new Asset { Uid = NewUid, ExternalKey = "CTRL-12", Type = AssetType.Bom });
             Send(host, RequestType.Update, new Asset { Uid = NewUid, ExternalKey = "NEW-1" });
             Assert.Null(host.Get<IAssetAgent>().Select(NewUid));
-            Assert.Empty(responses);
+            Assert.Equal(new[] { ("Add", ResponseStatusType.ClientError), ("Update", ResponseStatusType.ClientError) }, responses.Cast<Response>().Select(e => (e.Uid, e.Status)));
+            responses.Clear();
 
             // Failed in the asset agent: the asset is in the status map only.
             host.Get<IStatusMap>().Asset.Set(new Asset { Uid = NewUid, ExternalKey = "MAP-ONLY", Type = AssetType.Bom });

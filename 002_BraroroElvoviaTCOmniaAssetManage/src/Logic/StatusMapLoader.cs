@@ -42,51 +42,55 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Logic
 
         public void Process(StatusMapLoadCommand command)
         {
-            // The map stays locked until every table task has finished. Load and Syncronize catch
-            // their own exceptions, so WaitAll returns and Unlock is reached even when a table
-            // fails.
+            // The map stays locked until every table task has finished, and is unlocked in
+            // finally, so a step that throws does not leave it locked.
             statusMap.Lock();
 
-            Logger.Info($"Start {command}");
+            try
+            {
+                Logger.Info($"Start {command}");
 
-            // Topology is cleared both before and after the run, so each run reads its topology
-            // from a fresh state.
-            topologyManager.Clear();
+                // Topology is cleared both before and after the run, so each run reads its topology
+                // from a fresh state.
+                topologyManager.Clear();
 
-            // A pipe-separated list in the command, such as "Arc|Node", replaces the configured
-            // list for a full load. Sync always filters by config.LoadData and ignores this list.
-            var loadData = !string.IsNullOrWhiteSpace(command.LoadData) ? command.LoadData.Split("|") : config.LoadData;
+                // A pipe-separated list in the command, such as "Arc|Node", replaces the configured
+                // list for a full load. Sync always filters by config.LoadData and ignores this list.
+                var loadData = !string.IsNullOrWhiteSpace(command.LoadData) ? command.LoadData.Split("|") : config.LoadData;
 
-            // The seven tasks each use a different provider, so they can run in parallel.
-            var load = !command.OnlySync ?
-                new Task[]
-                {
-                    Task.Run(() => Load(loadData, nameof(statusMap.Asset), statusMap.Asset, () => assetAgent.Select(config.GetAssetTypesToLoad()))),
-                    Task.Run(() => Load(loadData, nameof(statusMap.Arc), statusMap.Arc, topologyManager.SelectArcs)),
-                    Task.Run(() => Load(loadData, nameof(statusMap.ArcGeometry), statusMap.ArcGeometry, topologyManager.SelectArcGeometries)),
-                    Task.Run(() => Load(loadData, nameof(statusMap.Node), statusMap.Node, topologyManager.SelectNodes)),
-                    Task.Run(() => Load(loadData, nameof(statusMap.LogicalNode), statusMap.LogicalNode, topologyManager.SelectLogicalNodes)),
-                    Task.Run(() => Load(loadData, nameof(statusMap.DetectionUnitLogicalNode), statusMap.DetectionUnitLogicalNode, assetAssociationAgent.SelectDetectionUnitLogicalNodes)),
-                    Task.Run(() => Load(loadData, nameof(statusMap.Path), statusMap.Path, topologyManager.SelectPaths))
-                }
-            :
-                new Task[]
-                {
-                    Task.Run(() => Syncronize(nameof(statusMap.Asset), statusMap.Asset, () => assetAgent.Select(config.GetAssetTypesToLoad()), x => x.Uid, e => e.Type)),
-                    Task.Run(() => Syncronize(nameof(statusMap.Arc), statusMap.Arc, topologyManager.SelectArcs, x => x.Uid, _=>true)),
-                    Task.Run(() => Syncronize(nameof(statusMap.ArcGeometry), statusMap.ArcGeometry, topologyManager.SelectArcGeometries, x => x.Code.ToString(), _=>true)),
-                    Task.Run(() => Syncronize(nameof(statusMap.Node), statusMap.Node, topologyManager.SelectNodes, x => x.Code.ToString(), _=>true)),
-                    Task.Run(() => Syncronize(nameof(statusMap.LogicalNode), statusMap.LogicalNode, topologyManager.SelectLogicalNodes, e => e.Uid.ToString(), _ => true)),
-                    Task.Run(() => Syncronize(nameof(statusMap.DetectionUnitLogicalNode), statusMap.DetectionUnitLogicalNode, assetAssociationAgent.SelectDetectionUnitLogicalNodes, e => e.DetectionUnitUid.ToString(), _ => true)),
-                    Task.Run(() => Syncronize(nameof(statusMap.Path), statusMap.Path, topologyManager.SelectPaths, e => e.Uid.ToString(), _ => true))
-                };
+                // The seven tasks each use a different provider, so they can run in parallel.
+                var load = !command.OnlySync ?
+                    new Task[]
+                    {
+                        Task.Run(() => Load(loadData, nameof(statusMap.Asset), statusMap.Asset, () => assetAgent.Select(config.GetAssetTypesToLoad()))),
+                        Task.Run(() => Load(loadData, nameof(statusMap.Arc), statusMap.Arc, topologyManager.SelectArcs)),
+                        Task.Run(() => Load(loadData, nameof(statusMap.ArcGeometry), statusMap.ArcGeometry, topologyManager.SelectArcGeometries)),
+                        Task.Run(() => Load(loadData, nameof(statusMap.Node), statusMap.Node, topologyManager.SelectNodes)),
+                        Task.Run(() => Load(loadData, nameof(statusMap.LogicalNode), statusMap.LogicalNode, topologyManager.SelectLogicalNodes)),
+                        Task.Run(() => Load(loadData, nameof(statusMap.DetectionUnitLogicalNode), statusMap.DetectionUnitLogicalNode, assetAssociationAgent.SelectDetectionUnitLogicalNodes)),
+                        Task.Run(() => Load(loadData, nameof(statusMap.Path), statusMap.Path, topologyManager.SelectPaths))
+                    }
+                :
+                    new Task[]
+                    {
+                        Task.Run(() => Syncronize(nameof(statusMap.Asset), statusMap.Asset, () => assetAgent.Select(config.GetAssetTypesToLoad()), x => x.Uid, e => e.Type)),
+                        Task.Run(() => Syncronize(nameof(statusMap.Arc), statusMap.Arc, topologyManager.SelectArcs, x => x.Uid, _=>true)),
+                        Task.Run(() => Syncronize(nameof(statusMap.ArcGeometry), statusMap.ArcGeometry, topologyManager.SelectArcGeometries, x => x.Code.ToString(), _=>true)),
+                        Task.Run(() => Syncronize(nameof(statusMap.Node), statusMap.Node, topologyManager.SelectNodes, x => x.Code.ToString(), _=>true)),
+                        Task.Run(() => Syncronize(nameof(statusMap.LogicalNode), statusMap.LogicalNode, topologyManager.SelectLogicalNodes, e => e.Uid.ToString(), _ => true)),
+                        Task.Run(() => Syncronize(nameof(statusMap.DetectionUnitLogicalNode), statusMap.DetectionUnitLogicalNode, assetAssociationAgent.SelectDetectionUnitLogicalNodes, e => e.DetectionUnitUid.ToString(), _ => true)),
+                        Task.Run(() => Syncronize(nameof(statusMap.Path), statusMap.Path, topologyManager.SelectPaths, e => e.Uid.ToString(), _ => true))
+                    };
 
-            Task.WaitAll(load);
+                Task.WaitAll(load);
 
-            topologyManager.Clear();
-
-            // Change state
-            statusMap.Unlock();
+                topologyManager.Clear();
+            }
+            finally
+            {
+                // Change state
+                statusMap.Unlock();
+            }
 
             Logger.Info($"Finish {command}");
         }

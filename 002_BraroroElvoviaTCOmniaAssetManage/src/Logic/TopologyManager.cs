@@ -44,7 +44,10 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Logic
         /// </summary>
         public void Clear()
         {
-            this.network = default;
+            lock (lockObj)
+            {
+                this.network = default;
+            }
         }
 
         /// <summary>

@@ -203,6 +203,7 @@ namespace Braroro.Elvovia.TC.AssetManager
             catch (ValidationException e)
             {
                 Logger.Warn($"Invalid {request.Type} request: {e.Message}. {asset.ToLog()}");
+                response.AsClientError(e.Message);
             }
             catch (Exception exception)
             {
