@@ -106,7 +106,9 @@ namespace Braroro.Elvovia.TC.LockManager.Api
             try
             {
                 var currentLock = lockAgent.GetLockByObject(req.ObjectTypeId, req.ObjectId);
-                if (req.UserId != currentLock.UserId)
+                // The holder is told of a force unlock only once the lock is released.
+                var unlocked = lockAgent.UnlockObject(req.ObjectTypeId, req.ObjectId);
+                if (unlocked && currentLock != null && req.UserId != currentLock.UserId)
                 {
                     messageBroker.Send(config.NotificationOutputQueue,
                         situationMessageFactory.Create(
@@ -120,7 +122,7 @@ namespace Braroro.Elvovia.TC.LockManager.Api
                 }
 
 
-                return lockAgent.UnlockObject(req.ObjectTypeId, req.ObjectId);
+                return unlocked;
             }
             catch (Exception ex)
             {
