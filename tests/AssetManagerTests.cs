@@ -27,7 +27,7 @@ namespace Tests
         private const string NewUid = "d0000000-0000-4000-8000-000000000001";
 
         internal static Task<ServiceHost> Start(string folder, params string[] overrides) =>
-            ServiceHost.Start(args => ServiceProgram.Build(DependencyFactory.Instance, args), "002_BraroroElvoviaTCOmniaAssetManage/src/appsettings.json", folder, overrides);
+            ServiceHost.Start(args => ServiceProgram.Build(DependencyFactory.Instance, args), "src/Braroro.Elvovia.TC.Omnia.AssetManager/appsettings.json", folder, overrides);
 
         private static void Send(ServiceHost host, RequestType type, Asset asset) =>
             host.Get<IMessageBroker>().Send(new[] { "AssetRequestTopic" }, new Request(asset) { Uid = type.ToString(), Type = type });

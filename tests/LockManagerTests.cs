@@ -32,7 +32,7 @@ namespace Tests
             var folder = ServiceHost.NewFolder();
             Directory.CreateDirectory(Path.Combine(folder, "statusmap"));
             File.Copy(Path.Combine(folder, "db/Asset.json"), Path.Combine(folder, "statusmap/Asset.json"));
-            return ServiceHost.Start(args => ServiceProgram.Build(DependencyFactory.Instance, args), "003_BraroroElvoviaTCLockManager/src/appsettings.json", folder, overrides);
+            return ServiceHost.Start(args => ServiceProgram.Build(DependencyFactory.Instance, args), "src/Braroro.Elvovia.TC.LockManager/appsettings.json", folder, overrides);
         }
 
         private static async Task<bool> Post(ServiceHost host, string path, object body) =>

@@ -46,7 +46,7 @@ namespace Tests
                     diagnosticsUri = services.Diagnostics.Http.BaseAddress.ToString();
                 }
 
-                services.Offline = await ServiceHost.Start(args => ServiceProgram.Build(DependencyFactory.Instance, args), "001_BraroroElvoviaTCOmniaOfflineMana/src/appsettings.json", services.Folder,
+                services.Offline = await ServiceHost.Start(args => ServiceProgram.Build(DependencyFactory.Instance, args), "src/Braroro.Elvovia.TC.Omnia.OfflineManager/appsettings.json", services.Folder,
                     "ServiceConfig:Timer:Interval=1", "ServiceConfig:AssetManagerBaseUri=" + services.Assets.Http.BaseAddress, "ServiceConfig:DiagnosticManagerBaseUri=" + diagnosticsUri);
                 services.Alarms = services.Offline.Listen("AlarmQueue");
                 services.Situations = services.Offline.Listen("NotificationManagerQueue");
