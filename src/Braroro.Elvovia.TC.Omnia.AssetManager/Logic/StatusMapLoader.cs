@@ -214,12 +214,12 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Logic
                 Logger.Debug($"{name}: Source values {values.Count()}. Groups {origin.Count}");
 
                 // Values from source
-                var source1 = source();
+                var sourceValues = source();
 
                 // Group source values by getGroup
-                var source2 = source1.GroupBy(getGroup).ToDictionary(e => e.Key, e => e.ToList());
+                var sourceGroups = sourceValues.GroupBy(getGroup).ToDictionary(e => e.Key, e => e.ToList());
 
-                Logger.Debug($"{name}: Origin values {source1.Count()}. Groups {source2.Count}");
+                Logger.Debug($"{name}: Origin values {sourceValues.Count()}. Groups {sourceGroups.Count}");
 
                 var results = new ConcurrentBag<(int total, int share, int insert, int delete)>();
 
@@ -230,20 +230,20 @@ namespace Braroro.Elvovia.TC.Omnia.AssetManager.Logic
                 // and does not touch the provider. Changes are applied afterwards on this thread.
                 Parallel.ForEach(origin, group =>
                 {
-                    var pieceSource = group.ToList();
+                    var originPiece = group.ToList();
 
                     // A group that has no counterpart in the source is compared against an empty
                     // list.
-                    var pieceOrigin = source2.GetOrDefault(group.Key) ?? new List<TEntity>();
+                    var sourcePiece = sourceGroups.GetOrDefault(group.Key) ?? new List<TEntity>();
 
-                    var result = new Func<(int, int, int, int)>(() => pieceSource.Synchronize(pieceOrigin,
+                    var result = new Func<(int, int, int, int)>(() => originPiece.Synchronize(sourcePiece,
                         x => getId(x), x => setValues.Add(x), (x, y) => setValues.Add(x), x => delValues.Add(x))).Invoke(out var ms);
                     
                     results.Add(result);
                 });
 
                 // Source groups that the status map does not hold yet are set whole.
-                foreach (var entity in source2.Where(e => !origin.Any(g => Equals(g.Key, e.Key))).SelectMany(e => e.Value))
+                foreach (var entity in sourceGroups.Where(e => !origin.Any(g => Equals(g.Key, e.Key))).SelectMany(e => e.Value))
                 {
                     setValues.Add(entity);
                 }
