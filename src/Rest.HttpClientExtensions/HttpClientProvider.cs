@@ -4,11 +4,11 @@ using System.Net.Http;
 
 namespace Rest.HttpClientExtensions{
 	/// <summary>
-	/// This is a singleton class that provides a single instance of <see cref="T:System.Net.Http.HttpClient"/> for a given base address.
+	/// This is a singleton class that provides a single instance of <see cref="HttpClient"/> for a given base address.
 	/// </summary>
 	/// <remarks>
-	/// <see cref="T:System.Net.Http.HttpClient"/> instance is a collection of settings applied to all requests executed by that instance.
-	/// In addition, every <see cref="T:System.Net.Http.HttpClient"/> instance uses its own connection pool, isolating its requests from requests executed by other <see cref="T:System.Net.Http.HttpClient"/> instances.
+	/// <see cref="HttpClient"/> instance is a collection of settings applied to all requests executed by that instance.
+	/// In addition, every <see cref="HttpClient"/> instance uses its own connection pool, isolating its requests from requests executed by other <see cref="HttpClient"/> instances.
 	/// <br />
 	/// https://learn.microsoft.com/en-us/aspnet/web-api/overview/advanced/calling-a-web-api-from-a-net-client
 	/// </remarks>
@@ -23,9 +23,9 @@ namespace Rest.HttpClientExtensions{
 			this.httpClients = new ConcurrentDictionary<Uri, HttpClient>();
 		}
 
-		/// <Summary>
-		/// Gets the instance of <see cref="T:System.Net.Http.HttpClient"/> for the given base address, creating it if needed.
-		/// </Summary>
+		/// <summary>
+		/// Gets the instance of <see cref="HttpClient"/> for the given base address, creating it if needed.
+		/// </summary>
 		/// <param name="baseAddress">The base address for the REST call.
 		/// </param>
 		/// <param name="handler">The HTTP messages handler.
@@ -39,7 +39,7 @@ namespace Rest.HttpClientExtensions{
 			// GetOrAdd throw ArgumentNullException.
 			return this.httpClients.GetOrAdd(baseAddress, key =>
 			{
-				var httpTimeout = timeout.HasValue ? timeout.GetValueOrDefault() : TimeSpan.FromSeconds(30);
+				var httpTimeout = timeout ?? TimeSpan.FromSeconds(30);
 
 				if(handler != null)
 				{
@@ -83,9 +83,9 @@ namespace Rest.HttpClientExtensions{
 			} );
 		}
 
-		/// <Summary>
-		/// Disposes every <see cref="T:System.Net.Http.HttpClient"/> instance in the collection.
-		/// </Summary>
+		/// <summary>
+		/// Disposes every <see cref="HttpClient"/> instance in the collection.
+		/// </summary>
 		void IDisposable.Dispose(){
 			foreach(var httpClient in this.httpClients.Values){
 				httpClient.Dispose();
