@@ -77,7 +77,7 @@ namespace Braroro.Elvovia.TC.LockManager
                     sendedCache.AddRange(situationCollection.Select(s => s.DeduplicationKey));
                     if (sendedCache.Count > 5000)
                     {
-                        sendedCache = sendedCache.Skip((sendedCache.Count - 5000)).ToList();
+                        sendedCache = sendedCache.Skip(sendedCache.Count - 5000).ToList();
                     }
                 }
             }

@@ -66,11 +66,11 @@ namespace Braroro.Elvovia.TC.LockManager.Api
             {
                 // Example: code "C12", device type "TL" gives "C12 (TL) <controller description>
                 // <asset description>".
-                description = (asset.Code + " (" + asset.DeviceType + ") " + controllerObject.Description + " " + asset.Description);
+                description = asset.Code + " (" + asset.DeviceType + ") " + controllerObject.Description + " " + asset.Description;
             }
             else
             {
-                description = (asset.Description);
+                description = asset.Description;
             }
 
             var parameters = new List<Parameter>

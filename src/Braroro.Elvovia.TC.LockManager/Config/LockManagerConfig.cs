@@ -16,7 +16,7 @@ namespace Braroro.Elvovia.TC.LockManager.Config
         // gets or sets a interval in seconds of check locks task
         public TimerOptions Timer { get; set; }
 
-        // gets or sets a interval in seconds of check locks task
+        // gets or sets a interval in seconds of expiring locks reminder task
         public TimerOptions TimerExpiringLocksReminder { get; set; }
 
         // gets or sets the periodicity of checking,  in seconds;
